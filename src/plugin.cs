@@ -68,6 +68,12 @@ public class ZombieSacrificeNetwork : MonoBehaviour {
 
     void Awake() {
         zombie = GetComponent<MushroomZombie>();
+        // A reloaded level gives its zombies the same scene ViewIDs, so a new zombie drops what an
+        // earlier one under its id left behind.
+        if (zombie != null && zombie.photonView != null) {
+            DaggerSacrificeIds.Remove(zombie.photonView.ViewID);
+            ZombieDestroyPatch.StatueCreated.Remove(zombie.photonView.ViewID);
+        }
     }
 
     public static void EnsureInstalled(MushroomZombie target) {
@@ -136,7 +142,7 @@ public class ZombieSacrificeNetwork : MonoBehaviour {
         if (!PhotonNetwork.IsMasterClient || target == null || target.photonView == null) return;
         int viewId = target.photonView.ViewID;
         // A second dagger hit on the same zombie, or a retried request that arrives after the
-        // first was handled, stops here, so a zombie is processed at most once per host session.
+        // first was handled, stops here, so a zombie is processed at most once.
         if (Processing.Contains(viewId) || DaggerSacrificeIds.Contains(viewId)) return;
         if (!target.photonView.IsMine) {
             Debug.LogWarning("[ZombieDaggerMod] Host does not own zombie. ID=" + viewId);
@@ -168,7 +174,7 @@ public class ZombieSacrificeNetwork : MonoBehaviour {
 
 [HarmonyPatch(typeof(MushroomZombie), "DestroyZombie")]
 public static class ZombieDestroyPatch {
-    private static readonly HashSet<int> StatueCreated = new HashSet<int>();
+    internal static readonly HashSet<int> StatueCreated = new HashSet<int>();
 
     [HarmonyPrefix]
     public static bool Prefix(MushroomZombie __instance) {

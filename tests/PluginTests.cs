@@ -51,6 +51,12 @@ public class PluginTests {
         Assert.False(zombie.gameObject.activeSelf);
         Assert.Single(zombie.statues);
         Assert.DoesNotContain("Skeleton", log);
+
+        // The level loads again and its zombies take the same scene ViewID.
+        Assert.Contains("Skeleton", Capture(() => Host.SpawnZombie(2201).GetComponent<MushroomZombie>().RPC_SpawnSkelly()));
+        Character reloaded = Host.SpawnZombie(2201);
+        Feed(reloaded);
+        Assert.Single(reloaded.statues);
     }
 
     [Fact]
